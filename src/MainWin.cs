@@ -362,6 +362,9 @@ namespace VJC {
             pba = new PictureBox();
             pba.SizeMode = PictureBoxSizeMode.AutoSize;
             panelLeft.Controls.Add(pba);
+            // The picture covers the panel, so its own mouse events drive the panning.
+            pba.MouseDown += new MouseEventHandler(this.panelLeft_MouseDown);
+            pba.MouseMove += new MouseEventHandler(this.panelLeft_MouseMove);
             pbb = new PictureBox();
             pbb.SizeMode = PictureBoxSizeMode.AutoSize;
             panelRight.Controls.Add(pbb);
@@ -622,6 +625,7 @@ namespace VJC {
                     currentfilename = fi.Name;
                     Text = currentfilename+" - FenroRix VJC";
                     labelFilename.Text = "Original (" + filesize + "kB)";
+                    currentsaved = true;
                     imageloaded = true;
                     panelLeft.BorderStyle = BorderStyle.None;
                     encode(false);
@@ -682,6 +686,10 @@ namespace VJC {
                 long quality = jpf.sizeToQuality((Bitmap)workingimage, size);
                 jpf.CompressionLevel = quality;
                 encoded = jpf.compressToMemory(workingimage);
+                // The dots thread ends first, so a "Working" update it queued cannot follow the
+                // result.
+                dotsThread.Abort();
+                dotsThread.Join();
                 this.Invoke(new MethodInvoker(() => {
                     pbb.Image = Image.FromStream(encoded);
                     if(dotsThread != null && dotsThread.IsAlive)
@@ -700,6 +708,8 @@ namespace VJC {
                 }));
             }
             catch(NoValidCompressionException) {
+                dotsThread.Abort();
+                dotsThread.Join();
                 this.Invoke(new MethodInvoker(() => {
                     sizeError.SetError(textSize, "No quality value is available for this size.");
                     butOpen.Enabled = true;
@@ -742,8 +752,8 @@ namespace VJC {
         }
 
         /// <summary>
-        /// The label changes only when the saved state differs from currentsaved. currentsaved
-        /// starts false, so a first call with false leaves the label alone.
+        /// The label changes only when the saved state differs from currentsaved. A new image sets
+        /// currentsaved to true, so the first search on it marks the label Unsaved.
         /// </summary>
         private void updateOriginal(bool saved) {
             if(saved != currentsaved) {
