@@ -688,12 +688,11 @@ namespace VJC {
                 encoded = jpf.compressToMemory(workingimage);
                 // The dots thread ends first, so a "Working" update it queued cannot follow the
                 // result.
-                dotsThread.Abort();
+                if(dotsThread != null && dotsThread.IsAlive)
+                    dotsThread.Abort();
                 dotsThread.Join();
                 this.Invoke(new MethodInvoker(() => {
                     pbb.Image = Image.FromStream(encoded);
-                    if(dotsThread != null && dotsThread.IsAlive)
-                        dotsThread.Abort();
                     updateStats(currentfilesize, encoded.Length);
                     // This sets both quality controls to the value the search found. These
                     // assignments raise only ValueChanged, which does not encode.
@@ -708,13 +707,12 @@ namespace VJC {
                 }));
             }
             catch(NoValidCompressionException) {
-                dotsThread.Abort();
+                if(dotsThread!=null && dotsThread.IsAlive)
+                    dotsThread.Abort();
                 dotsThread.Join();
                 this.Invoke(new MethodInvoker(() => {
                     sizeError.SetError(textSize, "No quality value is available for this size.");
                     butOpen.Enabled = true;
-                    if(dotsThread!=null && dotsThread.IsAlive)
-                        dotsThread.Abort();
                     labelStats.Text = "Not compressed";
                 }));
             }
