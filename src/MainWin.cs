@@ -437,10 +437,10 @@ namespace VJC {
             Marshal.Copy(b, secondarray, 0, imagebytes);
 
             double summary = 0;
-            for(int f = 2; f < firstarray.Length; f++) {                    
+            for(int f = 0; f < firstarray.Length; f++) {                    
                 summary += Math.Abs(firstarray[f] - secondarray[f]);
             }
-            summary /= imagebytes * 255;
+            summary /= imagebytes * 255.0;
             summary *= Math.PI;
             summary -= Math.PI / 2;
             summary = Math.Sin(summary);
@@ -516,22 +516,23 @@ namespace VJC {
         }
 
         private void panelLeft_MouseDown(object sender, MouseEventArgs e) {
-            clickPosition.X = e.X;
-            clickPosition.Y = e.Y;
+            clickPosition = ((Control)sender).PointToScreen(e.Location);
+            scrollPosition.X = -panelLeft.AutoScrollPosition.X;
+            scrollPosition.Y = -panelLeft.AutoScrollPosition.Y;
         }
 
         private Point clickPosition;
         private Point scrollPosition;
 
         /// <summary>
-        /// Moving with the left button held pans the left panel. scrollPosition is kept from one
-        /// drag to the next.
+        /// Moving with the left button held pans the left panel by the pointer's distance from
+        /// where the drag started. Screen coordinates are used because the picture, and with it
+        /// the coordinates of its events, moves as the panel scrolls.
         /// </summary>
         private void panelLeft_MouseMove(object sender, MouseEventArgs e) {
             if(e.Button == MouseButtons.Left) {
-                scrollPosition.X = scrollPosition.X + clickPosition.X - e.X;
-                scrollPosition.Y = scrollPosition.Y + clickPosition.Y - e.Y;
-                panelLeft.AutoScrollPosition = scrollPosition;
+                Point mouse = ((Control)sender).PointToScreen(e.Location);
+                panelLeft.AutoScrollPosition = new Point(scrollPosition.X + clickPosition.X - mouse.X, scrollPosition.Y + clickPosition.Y - mouse.Y);
             }
         }
 
@@ -553,6 +554,7 @@ namespace VJC {
             if(imageloaded && (checkPreview.Checked || overridepreview)) {
                 try {
                     if(radioQuality.Checked) {
+                        stopSearch();
                         encodeByQuality();
                     }
                     else {
@@ -563,10 +565,7 @@ namespace VJC {
                             butSave.Enabled = false;
                             numdots = 0;
 
-                            // Only one size search runs at a time, so a newer request stops the
-                            // previous one before it can write encoded.
-                            if(sizeThread != null && sizeThread.IsAlive)
-                                sizeThread.Abort();
+                            stopSearch();
                             // The size is passed boxed as an object and unboxed back to a double
                             // inside the thread.
                             sizeThread = new Thread(new ParameterizedThreadStart((o) => encodeBySize((double)o)));
@@ -592,11 +591,25 @@ namespace VJC {
             }
         }
 
+        /// <summary>
+        /// Only one encoding runs at a time, so a newer request stops a running size search and
+        /// its dots before either can write encoded or the labels.
+        /// </summary>
+        private void stopSearch() {
+            if(dotsThread != null && dotsThread.IsAlive)
+                dotsThread.Abort();
+            if(sizeThread != null && sizeThread.IsAlive) {
+                sizeThread.Abort();
+                sizeThread.Join();
+            }
+        }
+
         private void encodeByQuality() {
             jpf.CompressionLevel = (long)numericQuality.Value;
             encoded = jpf.compressToMemory(workingimage);
             // encoded is kept because Save writes its bytes, and an image loaded with FromStream
             // needs its stream while in use.
+            if(pbb.Image != null) pbb.Image.Dispose();
             pbb.Image = Image.FromStream(encoded);
 
             updateStats(currentfilesize, encoded.Length);
@@ -612,13 +625,17 @@ namespace VJC {
                 if(fi.Exists) {
                     // workingimage is an in-memory copy of the file's image, and both compression
                     // modes read from it.
-                    workingimage = new Bitmap(Bitmap.FromFile(filename));
+                    using(Image file = Image.FromFile(filename))
+                        workingimage = new Bitmap(file);
                     // Both panels return to the top-left before the new picture appears.
                     panelLeft.VerticalScroll.Value = 0;
                     panelLeft.HorizontalScroll.Value = 0;
                     panelRight.VerticalScroll.Value = 0;
                     panelRight.HorizontalScroll.Value = 0;
-                    pba.Image = Image.FromFile(filename);
+                    // The panel shows its own copy, so the file is not held open and the old
+                    // picture is released.
+                    if(pba.Image != null) pba.Image.Dispose();
+                    pba.Image = new Bitmap(workingimage);
                     // The size on disk is the baseline for the difference shown after compression.
                     currentfilesize = fi.Length;
                     double filesize = Math.Round(currentfilesize / 1024.0, 1);
@@ -692,6 +709,7 @@ namespace VJC {
                     dotsThread.Abort();
                 dotsThread.Join();
                 this.Invoke(new MethodInvoker(() => {
+                    if(pbb.Image != null) pbb.Image.Dispose();
                     pbb.Image = Image.FromStream(encoded);
                     updateStats(currentfilesize, encoded.Length);
                     // This sets both quality controls to the value the search found. These
@@ -740,12 +758,20 @@ namespace VJC {
             savefile.OverwritePrompt = true;
             savefile.Title = "Save image";
             if(savefile.ShowDialog() == DialogResult.OK) {
-                FileStream fs = new FileStream(savefile.FileName, FileMode.Create, FileAccess.Write);
-                // GetBuffer can return more than the written data, so only Length bytes are saved.
-                fs.Write(encoded.GetBuffer(), 0, (int)encoded.Length);
-                fs.Close();
+                try {
+                    using(FileStream fs = new FileStream(savefile.FileName, FileMode.Create, FileAccess.Write)) {
+                        // GetBuffer can return more than the written data, so only Length bytes are
+                        // saved.
+                        fs.Write(encoded.GetBuffer(), 0, (int)encoded.Length);
+                    }
 
-                updateOriginal(true);
+                    updateOriginal(true);
+                }
+                catch(Exception ex) {
+                    errorDisplay("There was a problem saving the image." + Environment.NewLine +
+                        "Message:" + Environment.NewLine +
+                        ex.Message);
+                }
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -56,6 +55,10 @@ namespace VJC.Tests {
             Assert.Equal(new Size(640, 480), get<PictureBox>("pba").Image.Size);
             Assert.Equal(new Size(640, 480), get<PictureBox>("pbb").Image.Size);
             Assert.True(get<Button>("butSave").Enabled);
+
+            Image first = get<PictureBox>("pba").Image;
+            load(Images.make("next.png", 200, 150));
+            Assert.Throws<ArgumentException>(() => first.Width);
         }
 
         [Fact]
@@ -157,11 +160,20 @@ namespace VJC.Tests {
             search("100000");
             waitFor(() => !get<Thread>("sizeThread").IsAlive);
             string path = Path.Combine(Images.folder, "saved.jpg");
-            File.Delete(path);
+            File.WriteAllText(path, "old");
+            using(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) {
+                answers.Enqueue(new[] { path, "Save" });
+                answers.Enqueue(new[] { null, "OK" });
+                answers.Enqueue(new[] { null, "OK" });
+                get<Button>("butSave").PerformClick();
+            }
+            Assert.EndsWith(" - Unsaved", get<Label>("labelFilename").Text);
+
             answers.Enqueue(new[] { path, "Save" });
+            answers.Enqueue(new[] { null, "OK" });
             get<Button>("butSave").PerformClick();
 
-            Assert.Equal(new[] { "JPEG images" }, dialogs);
+            Assert.Equal(new[] { "JPEG images", "Save", "Error", "JPEG images", "Save" }, dialogs);
             Assert.Equal(encoded().ToArray(), File.ReadAllBytes(path));
             Assert.DoesNotContain("Unsaved", get<Label>("labelFilename").Text);
         }
@@ -175,6 +187,10 @@ namespace VJC.Tests {
             raise(picture, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 100, 0));
             raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 60, 70, 0));
             Assert.Equal(new Point(-40, -30), left.AutoScrollPosition);
+            // Past the edge and back to where the drag began: the picture is where it was.
+            raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, -2000, 70, 0));
+            raise(picture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 100 - picture.Left, 100 - picture.Top, 0));
+            Assert.Equal(new Point(0, 0), left.AutoScrollPosition);
 
             raise(left, "OnScroll", new ScrollEventArgs(ScrollEventType.ThumbPosition, 0, 50, ScrollOrientation.VerticalScroll));
             Assert.Equal(50, right.VerticalScroll.Value);
@@ -208,9 +224,20 @@ namespace VJC.Tests {
         }
 
         [Fact]
-        public void exitStopsARunningSearch() {
+        public void aNewRequestOrExitStopsARunningSearch() {
             load(Images.make("exit.png", 2400, 1800));
+            search("100000");
+            waitFor(() => get<Thread>("dotsThread") != null);
+            Thread dots = get<Thread>("dotsThread");
+            search("90000");
+            Assert.True(dots.Join(10000));
+
+            get<RadioButton>("radioQuality").Checked = true;
             MemoryStream before = encoded();
+            waitFor(() => !get<Thread>("sizeThread").IsAlive);
+            Assert.Same(before, encoded());
+            Assert.Equal(90, get<NumericUpDown>("numericQuality").Value);
+
             search("100000");
             Thread running = get<Thread>("sizeThread");
 
@@ -273,21 +300,21 @@ namespace VJC.Tests {
         }
 
         /// <summary>
-        /// Answers each dialog that opens, in the order of answers: types the path, when there is
-        /// one, into the file name box and clicks the named button. dialogs records the file type
+        /// Answers the dialog that opened last, in the order of answers: types the path, when there
+        /// is one, into the file name box and clicks the named button. dialogs records the file type
         /// each file dialog offered, or the title of a message box.
         /// </summary>
         private void answerDialogs(object sender, EventArgs e) {
-            foreach(Form form in new ArrayList(Application.OpenForms)) {
-                if(form == win || answers.Count == 0) continue;
-                string[] answer = answers.Dequeue();
-                List<Control> controls = all(form);
-                ComboBox type = controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDownList);
-                dialogs.Add(type != null ? type.Text : form.Text);
-                if(answer[0] != null)
-                    controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = answer[0];
-                controls.OfType<Button>().First(c => c.Text == answer[1]).PerformClick();
-            }
+            Form form = Application.OpenForms[Application.OpenForms.Count - 1];
+            if(form == win || answers.Count == 0) return;
+            string[] answer = answers.Dequeue();
+            List<Control> controls = all(form);
+            ComboBox type = controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDownList);
+            dialogs.Add(type != null ? type.Text : form.Text);
+            if(answer[0] != null)
+                controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = answer[0];
+            // Clicked after this tick ends, so that the timer can answer a dialog the click opens.
+            form.BeginInvoke(new MethodInvoker(controls.OfType<Button>().First(c => c.Text == answer[1]).PerformClick));
         }
 
         private static List<Control> all(Control parent) {
