@@ -680,7 +680,7 @@ namespace VJC {
                 this.Invoke(new MethodInvoker(() => {
                     labelStats.Text = "Working " + dotsarray[numdots];
                     numdots++;
-                    numdots %= 4;
+                    numdots %= dotsarray.Length;
                 }));
                 Thread.Sleep(300);
             }
