@@ -404,7 +404,7 @@ namespace VJC {
             else begin2 = 0;
 
             for(int f = 0; f < pointcount; f++) {
-                ret[f] = (long)(begin2 + f * ((float)(end - begin2) / (float)pointcount));
+                ret[f] = (long)(begin2 + f * ((float)(end - begin2) / pointcount));
             }
 
             return ret;
@@ -418,14 +418,9 @@ namespace VJC {
         /// 0.5 gives 50 and d 1 gives 0.
         /// </summary>
         private double imageCoefficient(Bitmap first, Bitmap second) {
-            Bitmap diff = new Bitmap(first.Width, first.Height);
-
             Rectangle tmp = new Rectangle(0, 0, first.Width, first.Height);
             BitmapData one = first.LockBits(tmp, ImageLockMode.ReadWrite, first.PixelFormat);
             BitmapData two = second.LockBits(tmp, ImageLockMode.ReadWrite, second.PixelFormat);
-
-            IntPtr a = one.Scan0;
-            IntPtr b = two.Scan0;
 
             // Stride is negative for bottom-up bitmaps, so its absolute value is used for the byte
             // count.
@@ -433,8 +428,8 @@ namespace VJC {
             byte[] firstarray = new byte[imagebytes];
             byte[] secondarray = new byte[imagebytes];
 
-            Marshal.Copy(a, firstarray, 0, imagebytes);
-            Marshal.Copy(b, secondarray, 0, imagebytes);
+            Marshal.Copy(one.Scan0, firstarray, 0, imagebytes);
+            Marshal.Copy(two.Scan0, secondarray, 0, imagebytes);
 
             double summary = 0;
             for(int f = 0; f < firstarray.Length; f++) {                    
@@ -485,7 +480,7 @@ namespace VJC {
         }
 
         private void slideQuality_ValueChanged(object sender, EventArgs e) {
-            numericQuality.Value = (decimal)slideQuality.Value;
+            numericQuality.Value = slideQuality.Value;
         }
 
         /// <summary>
@@ -559,8 +554,7 @@ namespace VJC {
                     }
                     else {
                         double size;
-                        bool verifysize = Double.TryParse(textSize.Text, out size);
-                        if(verifysize) {
+                        if(Double.TryParse(textSize.Text, out size)) {
                             butOpen.Enabled = false;
                             butSave.Enabled = false;
                             numdots = 0;
