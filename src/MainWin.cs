@@ -418,9 +418,9 @@ namespace VJC {
         /// 0.5 gives 50 and d 1 gives 0.
         /// </summary>
         private double imageCoefficient(Bitmap first, Bitmap second) {
-            Rectangle tmp = new Rectangle(0, 0, first.Width, first.Height);
-            BitmapData one = first.LockBits(tmp, ImageLockMode.ReadWrite, first.PixelFormat);
-            BitmapData two = second.LockBits(tmp, ImageLockMode.ReadWrite, second.PixelFormat);
+            Rectangle bounds = new Rectangle(0, 0, first.Width, first.Height);
+            BitmapData one = first.LockBits(bounds, ImageLockMode.ReadWrite, first.PixelFormat);
+            BitmapData two = second.LockBits(bounds, ImageLockMode.ReadWrite, second.PixelFormat);
 
             // Stride is negative for bottom-up bitmaps, so its absolute value is used for the byte
             // count.
@@ -431,23 +431,23 @@ namespace VJC {
             Marshal.Copy(one.Scan0, firstarray, 0, imagebytes);
             Marshal.Copy(two.Scan0, secondarray, 0, imagebytes);
 
-            double summary = 0;
+            double sum = 0;
             for(int f = 0; f < firstarray.Length; f++) {                    
-                summary += Math.Abs(firstarray[f] - secondarray[f]);
+                sum += Math.Abs(firstarray[f] - secondarray[f]);
             }
-            summary /= imagebytes * 255.0;
-            summary *= Math.PI;
-            summary -= Math.PI / 2;
-            summary = Math.Sin(summary);
-            summary += 1;
-            summary *= 50;
-            summary = 100 - summary;
-            summary = Math.Round(summary, 3);
+            sum /= imagebytes * 255.0;
+            sum *= Math.PI;
+            sum -= Math.PI / 2;
+            sum = Math.Sin(sum);
+            sum += 1;
+            sum *= 50;
+            sum = 100 - sum;
+            sum = Math.Round(sum, 3);
 
             first.UnlockBits(one);
             second.UnlockBits(two);
 
-            return summary;
+            return sum;
                 }
 
         /// <summary>
